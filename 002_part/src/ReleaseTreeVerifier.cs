@@ -6,6 +6,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
 
+namespace Updater;
+
 // Verifies that a version directory matches its release-files.json tree hash.
 // Also provides a fast verification path using a cache of path+mtime entries
 // so repeated checks avoid re-hashing large files.

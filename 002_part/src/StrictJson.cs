@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
 
+namespace Updater;
+
 // Strict JSON parsing helpers for the Updater.
 // Uses JavaScriptSerializer but wraps it with explicit field validation
 // since the serializer does not enforce strict schemas.

@@ -5,6 +5,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
+namespace Updater;
+
 // Models for the updater state layer.
 
 // VersionPointer represents the current, previous, and pending pointer files.

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
+namespace Updater;
+
 // Windows-only process identity verification using P/Invoke.
 // Verifies that a process with a given PID has a specific EXE path.
 internal static class WindowsProcessIdentity {

@@ -181,7 +181,7 @@ namespace ImpositionActivation
 
             // install root prefix validation
             string normalizedRoot = Path.GetFullPath(installRoot)
-                .TrimEnd('\\') + "\\";
+                .TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!PathStartsWith(oldProc.ExePath, normalizedRoot))
                 throw new InvalidDataException(
                     "old_process exe_path outside install root: " + oldProc.ExePath);
