@@ -599,10 +599,9 @@ namespace ImpositionActivation {
     }
 
     private static long GetProcessCreationFiletime(int pid) {
-      var process = Process.GetProcessById(pid);
-      // Converted to UTC file time so it compares against creation times recorded by other
-      // components.
-      return process.StartTime.ToUniversalTime().ToFileTimeUtc();
+      // Read through GetProcessTimes, as the recovery marker and VerifyAlive read it, so it
+      // compares exactly against creation times recorded by other components.
+      return WindowsProcessIdentity.GetCreationFiletime(pid);
     }
 
   }

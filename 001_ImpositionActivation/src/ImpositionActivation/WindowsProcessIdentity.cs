@@ -291,6 +291,32 @@ internal static class WindowsProcessIdentity
         return sb.ToString(0, (int)size);
     }
 
+    /// <summary>
+    /// Returns the creation FILETIME of a live process by its PID.
+    /// </summary>
+    internal static long GetCreationFiletime(int pid)
+    {
+        IntPtr hProcess = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+        if (hProcess == IntPtr.Zero)
+            throw new System.ComponentModel.Win32Exception(
+                Marshal.GetLastWin32Error(),
+                "cannot open process " + pid);
+
+        try
+        {
+            long creationTime, exitTime, kernelTime, userTime;
+            if (!GetProcessTimes(hProcess, out creationTime, out exitTime, out kernelTime, out userTime))
+                throw new System.ComponentModel.Win32Exception(
+                    Marshal.GetLastWin32Error(),
+                    "cannot get process times for PID " + pid);
+            return creationTime;
+        }
+        finally
+        {
+            CloseHandle(hProcess);
+        }
+    }
+
     // -------------------------------------------------------------------
     // Current process identity
     // -------------------------------------------------------------------
