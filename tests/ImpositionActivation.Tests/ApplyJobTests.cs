@@ -13,7 +13,7 @@ public class ApplyJobTests
             root.WriteJob();
 
             string stderr;
-            Assert.True(root.RunHost(out stderr) == 0, stderr);
+            Assert.True(root.RunHost(out stderr, "--apply-job", root.JobPath) == 0, stderr);
 
             Assert.Equal(InstallRoot.TargetVersion, InstallRoot.PointerVersion(root.Layout.CurrentPath));
             Assert.Equal(InstallRoot.SourceVersion, InstallRoot.PointerVersion(root.Layout.PreviousPath));

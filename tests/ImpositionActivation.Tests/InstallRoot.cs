@@ -135,12 +135,11 @@ internal sealed class InstallRoot : IDisposable
     internal int RunHost(params string[] args)
     {
         string output;
-        return RunHost(out output, args);
+        return RunHost(out output, args.Length == 0 ? new[] { "--apply-job", JobPath } : args);
     }
 
     internal int RunHost(out string stderr, params string[] args)
     {
-        if (args.Length == 0) args = new[] { "--apply-job", JobPath };
         var psi = new ProcessStartInfo("mono")
         {
             UseShellExecute = false,
