@@ -160,8 +160,8 @@ static int process_alive(int pid) {
 long long k32_creation_filetime(int pid) {
     char buf[1024], *fields, line[256];
     if (!read_stat(pid, buf, sizeof buf, &fields)) return 0;
-    char *field = strtok(fields, " ");
-    for (int index = 3; field && index < 22; index++) field = strtok(NULL, " ");
+    char *rest, *field = strtok_r(fields, " ", &rest);
+    for (int index = 3; field && index < 22; index++) field = strtok_r(NULL, " ", &rest);
     if (!field) return 0;
     long long start_ticks = atoll(field), btime = 0;
     FILE *f = fopen("/proc/stat", "r");
