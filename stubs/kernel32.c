@@ -33,6 +33,7 @@ typedef void *HANDLE;
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_ALREADY_EXISTS 183
+#define ERROR_BAD_EXE_FORMAT 193
 #define WAIT_OBJECT_0 0x00000000u
 #define WAIT_TIMEOUT 0x00000102u
 #define WAIT_FAILED 0xFFFFFFFFu
@@ -391,10 +392,20 @@ static char **environment_from_block(const WCHAR *block) {
 
 extern char **environ;
 
+/* Whether a file begins as Linux runs a program: the ELF magic or a "#!" line. */
+static int is_program_image(const char *path) {
+    unsigned char magic[4] = {0};
+    int fd = open(path, O_RDONLY);
+    if (fd < 0) return 0;
+    ssize_t n = read(fd, magic, sizeof magic);
+    close(fd);
+    return (n == 4 && memcmp(magic, "\x7f" "ELF", 4) == 0) || (n >= 2 && magic[0] == '#' && magic[1] == '!');
+}
+
 /*
  * Forks a child in its own process group that stops itself when CREATE_SUSPENDED is given and
  * otherwise changes to the working directory and runs the executable. A file that cannot be
- * executed fails before any process exists, as on Windows.
+ * executed, or that is not a program image, fails before any process exists, as on Windows.
  */
 BOOL CreateProcessW(const WCHAR *application16, WCHAR *command16, void *process_attributes,
     void *thread_attributes, BOOL inherit_handles, DWORD flags, const void *environment,
@@ -405,6 +416,10 @@ BOOL CreateProcessW(const WCHAR *application16, WCHAR *command16, void *process_
         int error = application && errno == ENOENT ? ERROR_FILE_NOT_FOUND : ERROR_ACCESS_DENIED;
         free(application); free(command); free(directory);
         return fail(error);
+    }
+    if (!is_program_image(application)) {
+        free(application); free(command); free(directory);
+        return fail(ERROR_BAD_EXE_FORMAT);
     }
     char **argv = split_command_line(command, application);
     char **envp = environment && (flags & CREATE_UNICODE_ENVIRONMENT) ? environment_from_block(environment) : environ;
