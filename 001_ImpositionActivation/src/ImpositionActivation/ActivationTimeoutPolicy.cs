@@ -154,19 +154,9 @@ namespace ImpositionActivation
 
             // created_at_utc
             string createdStr = map.GetString("created_at_utc");
-            DateTime created;
-            // The round-trip "o" format is tried first; the looser parse that follows accepts
-            // other forms and treats zoneless values as UTC.
-            if (!DateTime.TryParseExact(createdStr, "o",
-                System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.RoundtripKind, out created))
-            {
-                if (!DateTime.TryParse(createdStr,
-                    System.Globalization.CultureInfo.InvariantCulture,
-                    System.Globalization.DateTimeStyles.AssumeUniversal |
-                    System.Globalization.DateTimeStyles.AdjustToUniversal, out created))
-                    throw new InvalidDataException("invalid created_at_utc: " + createdStr);
-            }
+            // Exact UTC RFC3339 only, as for the other protocol timestamps: a value with an offset
+            // or without a zone is refused.
+            DateTime created = ProtocolTimestamp.ParseUtc(createdStr, "created_at_utc");
 
             // Validate old_process fields
             if (oldProc.Pid <= 0)
