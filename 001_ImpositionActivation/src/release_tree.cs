@@ -350,7 +350,7 @@ internal static class ReleaseTreeVerifier
     private struct FileEntry
     {
         internal string Path;
-        internal int Size;
+        internal long Size;
         internal string Sha256;
     }
 
@@ -371,7 +371,7 @@ internal static class ReleaseTreeVerifier
             result.Add(new FileEntry
             {
                 Path = StrictJson.RequireString(obj["path"], "path"),
-                Size = StrictJson.RequireInt(obj["size"], "size"),
+                Size = StrictJson.RequireLong(obj["size"], "size"),
                 Sha256 = StrictJson.RequireString(obj["sha256"], "sha256")
             });
         }
@@ -465,7 +465,9 @@ internal static class StrictJson
         // accepted.
         if (value is int)
             return (int)value;
-        if (value is long)
+        // A long is accepted only if it fits in an int, so a larger value throws instead of
+        // wrapping.
+        if (value is long && (long)value >= int.MinValue && (long)value <= int.MaxValue)
             return (int)(long)value;
         if (value is decimal)
         {
@@ -477,6 +479,14 @@ internal static class StrictJson
                 return (int)d;
         }
         throw new Exception(name + " must be an integer");
+    }
+
+    internal static long RequireLong(object value, string name)
+    {
+        // A file size of 2 GB or more comes back from the serializer as a long.
+        if (value is long)
+            return (long)value;
+        return RequireInt(value, name);
     }
 
     internal static string RequireString(object value, string name)

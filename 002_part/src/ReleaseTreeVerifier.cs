@@ -31,7 +31,7 @@ internal static class ReleaseTreeVerifier {
 
     private struct FileEntry {
         internal string Path;
-        internal int Size;
+        internal long Size;
         internal string Sha256;
     }
 
@@ -110,7 +110,7 @@ internal static class ReleaseTreeVerifier {
             StrictJson.RequireKeys(fDict, new string[] { "path", "size", "sha256" });
             result.Add(new FileEntry {
                 Path = StrictJson.RequireString(fDict["path"], "path"),
-                Size = StrictJson.RequireInt(fDict["size"], "size"),
+                Size = StrictJson.RequireLong(fDict["size"], "size"),
                 Sha256 = StrictJson.RequireString(fDict["sha256"], "sha256"),
             });
         }

@@ -56,13 +56,19 @@ internal static class StrictJson {
     // Rejects non-integer numbers, floats, and strings.
     internal static int RequireInt(object value, string name) {
         if (value is int) return (int)value;
-        // A long outside int range is cast without a range check here.
-        if (value is long) return (int)(long)value;
+        // A long outside int range is refused rather than cast, which would wrap it.
+        if (value is long && (long)value >= int.MinValue && (long)value <= int.MaxValue) return (int)(long)value;
         if (value is decimal) {
             decimal d = (decimal)value;
             if (d == Math.Truncate(d) && d >= int.MinValue && d <= int.MaxValue) return (int)d;
         }
         throw new Exception(name + " must be an integer");
+    }
+
+    // Parses a file size, which the serializer returns as a long from 2 GB on.
+    internal static long RequireLong(object value, string name) {
+        if (value is long) return (long)value;
+        return RequireInt(value, name);
     }
 
     // Parses a string from a JSON object field.
