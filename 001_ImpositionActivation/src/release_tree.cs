@@ -673,16 +673,18 @@ internal static class WindowsProcessIdentity
 
         try
         {
-            // GetProcessTimes is used here only to confirm the handle refers to a live, queryable
-            // process; the times themselves are not used.
+            // GetProcessTimes confirms the handle refers to a queryable process; a process that
+            // has exited while another handle keeps its object open has a nonzero exit time.
             long creationTime, exitTime, kernelTime, userTime;
             if (!GetProcessTimes(h, out creationTime, out exitTime, out kernelTime, out userTime))
                 throw new Exception("cannot get process times for PID " + pid);
+            if (exitTime != 0)
+                throw new Exception("process " + pid + " has exited");
 
             // Also verify the EXE path if expected.
             try
             {
-                var proc = Process.GetProcessById(pid);
+                using var proc = Process.GetProcessById(pid);
                 string actualPath = GetMainModuleFileName(proc);
                 if (!string.IsNullOrEmpty(expectedExePath))
                 {

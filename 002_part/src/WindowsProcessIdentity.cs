@@ -31,15 +31,16 @@ internal static class WindowsProcessIdentity {
         }
         try {
             long creation, exit, kernelTime, userTime;
-            // A successful call only shows that the handle is usable; the exit time is not
-            // inspected.
+            // A process that has exited keeps its object while another handle is open, so a
+            // successful call alone does not show it alive; its exit time must still be zero.
             if (!GetProcessTimes(handle, out creation, out exit, out kernelTime, out userTime)) {
                 throw new Exception("cannot get process times for PID " + pid);
             }
+            if (exit != 0) throw new Exception("process " + pid + " has exited");
 
             // Resolve EXE path via Process.MainModule.FileName
             try {
-                Process proc = Process.GetProcessById(pid);
+                using Process proc = Process.GetProcessById(pid);
                 // If the main module cannot be read, an empty path comes back, and GetFullPath
                 // then throws, so the mismatch is reported through the outer catch.
                 string actualPath = GetMainModuleFileName(proc);

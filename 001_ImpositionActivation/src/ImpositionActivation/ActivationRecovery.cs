@@ -188,7 +188,7 @@ namespace ImpositionActivation {
         psi.EnvironmentVariables["IMPOSITION_TARGET_TREE_SHA256"] = pending.SourceTreeSha256;
 
         try {
-          var process = Process.Start(psi);
+          using var process = Process.Start(psi);
           // Pid plus creation time identifies the process, so a reused pid later is not mistaken
           // for this one.
           var creationFiletime = GetProcessCreationFiletime(process.Id);

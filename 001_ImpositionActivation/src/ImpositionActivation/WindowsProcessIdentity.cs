@@ -185,7 +185,11 @@ internal static class WindowsProcessIdentity
         try
         {
             VerifyHandle(hProcess, expected);
-            return true;
+            // An exited process keeps its object, and its times, while another handle such as the
+            // launcher's is open; a nonzero exit time means it no longer runs.
+            long creationTime, exitTime, kernelTime, userTime;
+            GetProcessTimes(hProcess, out creationTime, out exitTime, out kernelTime, out userTime);
+            return exitTime == 0;
         }
         catch (InvalidDataException)
         {
