@@ -8,7 +8,7 @@
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 root=$1
-host=${2:-$here/../001_ImpositionActivation/bin/Release/net48/activation-host.exe}
+host=${2:-$here/../ImpositionActivation/bin/Release/net48/activation-host.exe}
 app=$here/build/印小帮_app.exe
 source_version=1.0.0
 target_version=1.1.0
