@@ -78,7 +78,7 @@ internal static class ReleaseTreeVerifier
         if (!manifest.TryGetValue("files", out filesObj))
             throw new Exception("release-files.json missing files array");
 
-        var filesList = CanonicalJson_GetFileList(filesObj);
+        var filesList = GetFileList(filesObj);
 
         // 4. Build lookup
         var manifestEntries = new Dictionary<string, FileEntry>();
@@ -193,7 +193,7 @@ internal static class ReleaseTreeVerifier
             return false;
 
         var manifestEntries = new Dictionary<string, FileEntry>(StringComparer.Ordinal);
-        foreach (var entry in CanonicalJson_GetFileList(filesObj))
+        foreach (var entry in GetFileList(filesObj))
             manifestEntries[entry.Path] = entry;
 
         var cachedMtimes = LoadCache(cachePath, expectedTreeSha256);
@@ -358,7 +358,7 @@ internal static class ReleaseTreeVerifier
     /// Every entry must have exactly path, size and sha256, otherwise this throws; an array that is
     /// not a JSON array throws too.
     /// </summary>
-    private static List<FileEntry> CanonicalJson_GetFileList(object filesObj)
+    private static List<FileEntry> GetFileList(object filesObj)
     {
         var result = new List<FileEntry>();
         object[] arr = filesObj as object[];
@@ -596,7 +596,7 @@ internal sealed class InstallLayout
             throw new ArgumentException("version is required");
 
         // Simple re-check of structure.
-        if (!VersionPointerIsValidVersion(version))
+        if (!IsValidVersion(version))
             throw new Exception("invalid version: " + version);
 
         string candidate = Path.Combine(_root, "versions", version);
@@ -622,7 +622,7 @@ internal sealed class InstallLayout
         return VersionPointer.Parse(json);
     }
 
-    private static bool VersionPointerIsValidVersion(string version)
+    private static bool IsValidVersion(string version)
     {
         // This mirrors the SemverRe rule in VersionPointer: three digit-only parts, none empty,
         // and no leading zero except a lone "0".

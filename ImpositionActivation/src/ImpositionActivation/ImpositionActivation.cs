@@ -274,7 +274,7 @@ namespace ImpositionActivation
                 // Attempt recovery on fatal error
                 if (layout != null && File.Exists(layout.PendingPath))
                 {
-                    RecoveryResultAfterFatal(layout);
+                    RecoverAfterFatal(layout);
                 }
                 return 1;
             }
@@ -487,7 +487,7 @@ namespace ImpositionActivation
         /// <summary>
         /// Errors are swallowed so the fatal path always returns exit code 1.
         /// </summary>
-        private static void RecoveryResultAfterFatal(InstallLayoutV2 layout)
+        private static void RecoverAfterFatal(InstallLayoutV2 layout)
         {
             try
             {

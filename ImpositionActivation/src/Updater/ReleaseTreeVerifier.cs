@@ -60,7 +60,7 @@ internal static class ReleaseTreeVerifier {
             throw new Exception("release-files.json missing files array");
         }
 
-        List<FileEntry> files = CanonicalJson_GetFileList(filesObj);
+        List<FileEntry> files = GetFileList(filesObj);
 
         Dictionary<string, FileEntry> fileMap = new Dictionary<string, FileEntry>();
         // Duplicate paths in the manifest collapse to the last entry here, while the missing-file
@@ -101,7 +101,7 @@ internal static class ReleaseTreeVerifier {
         }
     }
 
-    private static List<FileEntry> CanonicalJson_GetFileList(object filesObj) {
+    private static List<FileEntry> GetFileList(object filesObj) {
         List<FileEntry> result = new List<FileEntry>();
         object[] arr = filesObj as object[];
         if (arr == null) throw new Exception("files must be an array");
@@ -193,14 +193,14 @@ internal static class ReleaseTreeVerifier {
 
         object filesObj;
         if (!jsonObj.TryGetValue("files", out filesObj)) return false;
-        List<FileEntry> files = CanonicalJson_GetFileList(filesObj);
+        List<FileEntry> files = GetFileList(filesObj);
         Dictionary<string, FileEntry> fileMap = new Dictionary<string, FileEntry>(StringComparer.Ordinal);
         foreach (FileEntry f in files) fileMap[f.Path] = f;
 
-        Dictionary<string, string> cacheds = LoadCache(cachePath, expectedTreeSha256);
+        Dictionary<string, string> cachedMtimes = LoadCache(cachePath, expectedTreeSha256);
         // The count check together with the per-file lookups below means the cache must hold
         // exactly the manifest's paths.
-        if (cacheds == null || cacheds.Count != fileMap.Count) return false;
+        if (cachedMtimes == null || cachedMtimes.Count != fileMap.Count) return false;
 
         FileInfo[] allInfos = new DirectoryInfo(versionDir).GetFiles("*", SearchOption.AllDirectories);
         HashSet<string> matched = new HashSet<string>(StringComparer.Ordinal);
@@ -213,7 +213,7 @@ internal static class ReleaseTreeVerifier {
             if (info.Length != entry.Size) return false;
 
             string cachedMtime;
-            if (!cacheds.TryGetValue(rel, out cachedMtime)) return false;
+            if (!cachedMtimes.TryGetValue(rel, out cachedMtime)) return false;
             // Timestamps are compared as round-trip "o" strings, so any change in the tick value
             // of the UTC write time forces a full verify.
             if (!string.Equals(cachedMtime, FormatMtime(info), StringComparison.Ordinal)) return false;

@@ -78,7 +78,7 @@ internal sealed class InstallLayout {
 
     internal string VersionDir(string version) {
         if (string.IsNullOrEmpty(version)) throw new ArgumentException("version is required");
-        if (!VersionPointerIsValidVersion(version)) throw new Exception("invalid version: " + version);
+        if (!IsValidVersion(version)) throw new Exception("invalid version: " + version);
         // The version's shape check comes first and rules out separators and "..", and the prefix
         // test below additionally confines the result to the install root.
         string candidate = Path.Combine(_root, "versions", version);
@@ -103,7 +103,7 @@ internal sealed class InstallLayout {
         return VersionPointer.Parse(json);
     }
 
-    private static bool VersionPointerIsValidVersion(string version) {
+    private static bool IsValidVersion(string version) {
         // Must match ^(0|[1-9][0-9]*)\.(0|[1-9][0-9]*)\.(0|[1-9][0-9]*)$
         string[] parts = version.Split(new char[] { '.' });
         if (parts.Length != 3) return false;
