@@ -39,7 +39,6 @@ namespace ImpositionActivation {
       string jobDir = layout.JobDir(token);
       string currentPath = layout.CurrentPath;
       string previousPath = layout.PreviousPath;
-      bool? logWrite = null;
 
       try {
         // Recorded process paths must match the executable of their own version before any process
@@ -47,14 +46,14 @@ namespace ImpositionActivation {
         ValidatePendingProcessPaths(layout, pending);
         return RecoverFromPhase(layout, pending, jobDir, currentPath, previousPath);
       } catch (RecoveryFailureException ex) {
-        logWrite = AppendRecoveryFailureLog(layout, pending, ex.StatusPhase, ex.ErrorCode, ex);
+        var logWrite = AppendRecoveryFailureLog(layout, pending, ex.StatusPhase, ex.ErrorCode, ex);
         // The repair status offers the log action only when the log line was actually appended.
-        WriteRepairRequired(layout, pending, ex.StatusPhase, ex.ErrorCode, logWrite.Value);
+        WriteRepairRequired(layout, pending, ex.StatusPhase, ex.ErrorCode, logWrite);
         return RecoveryResult.RepairRequired;
       } catch (Exception ex) {
         var statusPhase = StatusPhaseFor(pending.Phase);
-        logWrite = AppendRecoveryFailureLog(layout, pending, statusPhase, "ACTIVATION_RECOVERY_FAILED", ex);
-        WriteRepairRequired(layout, pending, statusPhase, "ACTIVATION_RECOVERY_FAILED", logWrite.Value);
+        var logWrite = AppendRecoveryFailureLog(layout, pending, statusPhase, "ACTIVATION_RECOVERY_FAILED", ex);
+        WriteRepairRequired(layout, pending, statusPhase, "ACTIVATION_RECOVERY_FAILED", logWrite);
         return RecoveryResult.RepairRequired;
       }
     }
@@ -250,14 +249,12 @@ namespace ImpositionActivation {
 
     private static RecoveryResult RecoverWaitingForOldExit(InstallLayoutV2 layout, PendingV2 pending, string jobDir, string currentPath, string previousPath) {
       JobV2 job;
-      Exception parseError = null;
       try {
         var jobText = File.ReadAllText(Path.Combine(jobDir, "job.json"), Encoding.UTF8);
         job = JobV2.Parse(jobText, layout.Root);
       } catch (Exception ex) {
-        parseError = ex;
         throw new RecoveryFailureException("waiting_old_exit", "HANDOFF_JOB_INVALID",
-          "Handoff job could not be validated", parseError);
+          "Handoff job could not be validated", ex);
       }
       // Any field differing between job and pending means the job file belongs to another
       // operation, so nothing is acted on.
@@ -488,7 +485,7 @@ namespace ImpositionActivation {
         string errorMessage,
         string[] allowedActions) {
       return new UpdateStatusV2 {
-        SchemaVersion = 2,
+        SchemaVersion = UpdateStatusV2.ExpectedSchemaVersion,
         OperationId = pending.Token,
         Mode = "recovery",
         State = state,
@@ -513,7 +510,7 @@ namespace ImpositionActivation {
 
     private static UpdateStatusV2 BuildUpdatedStatus(InstallLayoutV2 layout, PendingV2 pending) {
       return new UpdateStatusV2 {
-        SchemaVersion = 2,
+        SchemaVersion = UpdateStatusV2.ExpectedSchemaVersion,
         OperationId = pending.Token,
         Mode = "candidate",
         State = "updated",

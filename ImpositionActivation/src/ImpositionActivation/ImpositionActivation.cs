@@ -64,8 +64,7 @@ namespace ImpositionActivation
 
                 // Assigned to the outer variable so the fatal handler can still attempt recovery
                 // on a pending journal.
-                var newLayout = new InstallLayoutV2(installRoot);
-                layout = newLayout;
+                layout = new InstallLayoutV2(installRoot);
 
                 // The lease is taken before parsing the job so two hosts never read or write the
                 // journal at the same time.
@@ -503,7 +502,7 @@ namespace ImpositionActivation
         {
             return new UpdateStatusV2
             {
-                SchemaVersion = 2,
+                SchemaVersion = UpdateStatusV2.ExpectedSchemaVersion,
                 OperationId = job.Token,
                 Mode = "candidate",
                 State = "updated",
@@ -668,7 +667,7 @@ namespace ImpositionActivation
         {
             var pending = new PendingV2
             {
-                SchemaVersion = 2,
+                SchemaVersion = PendingV2.ExpectedSchemaVersion,
                 Token = _token,
                 Phase = phase,
                 CandidateProcess = null,
