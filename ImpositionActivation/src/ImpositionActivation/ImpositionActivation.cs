@@ -41,7 +41,7 @@ namespace ImpositionActivation
                     return 1;
                 }
 
-                // 1. Read install root from optional --install-root, or parse from current EXE path
+                // Read install root from optional --install-root, or parse from current EXE path
                 string installRoot = null;
                 // Scanning starts after the job path; the first --install-root with a value wins
                 // and a trailing one without a value is ignored.
@@ -75,10 +75,10 @@ namespace ImpositionActivation
                     return 7;
                 }
 
-                // 2. Parse and validate job (fail-closed)
+                // Parse and validate job (fail-closed)
                 var job = JobV2.Parse(jobContent, installRoot);
 
-                // 2b. Verify self SHA-256 matches job contract
+                // Verify self SHA-256 matches job contract
                 string selfExePath = Assembly.GetExecutingAssembly().Location;
                 string actualSha = Sha256File(selfExePath);
                 // Case-insensitive because the job allows upper-case hex while Sha256File always
@@ -92,7 +92,7 @@ namespace ImpositionActivation
                     return 1;
                 }
 
-                // 3. Check for pending recovery first
+                // Check for pending recovery first
                 var journal = new ActivationJournal(layout, job.Token);
                 // A journal left by an earlier run is resolved before this job does anything; any
                 // other recovery result falls through and continues with the new job.
@@ -107,7 +107,7 @@ namespace ImpositionActivation
                         return 0;
                 }
 
-                // 4. Preflight: verify target tree exists and data integrity
+                // Preflight: verify target tree exists and data integrity
                 try
                 {
                     // Preflight runs before the journal is written, so a failure here leaves no
@@ -120,8 +120,8 @@ namespace ImpositionActivation
                     return 3; // preflight failed
                 }
 
-                // 5. Write pending: phase=handoff_waiting_old_exit
-                //    First read previous pointer before switching
+                // Write pending: phase=handoff_waiting_old_exit
+                // First read previous pointer before switching
                 string previousContentBefore = File.Exists(layout.PreviousPath)
                     ? File.ReadAllText(layout.PreviousPath, Encoding.UTF8)
                     : null;
@@ -130,10 +130,10 @@ namespace ImpositionActivation
                 // here on is found by the pending check on the next start.
                 journal.WriteHandoffWaitingOldExit(job, previousContentBefore);
 
-                // 5b. Write handoff-ready marker
+                // Write handoff-ready marker
                 WriteHandoffReady(layout, job.Token);
 
-                // 6. Wait for old process to exit with timeout
+                // Wait for old process to exit with timeout
                 if (!WindowsProcessIdentity.WaitForExit(
                     job.OldProcess, ActivationTimeoutPolicy.WaitTimeout))
                 {
@@ -146,16 +146,16 @@ namespace ImpositionActivation
                     return 5;
                 }
 
-                // 8. Transition to switch_intent
+                // Transition to switch_intent
                 journal.TransitionToSwitchIntent();
 
-                // 10. Atomically switch pointer to target
+                // Atomically switch pointer to target
                 SwitchPointer(layout, job.Target.Version, job.Target.TreeSha256);
 
-                // 11. Transition to pointer_switched
+                // Transition to pointer_switched
                 journal.TransitionToPointerSwitched();
 
-                // 12. Launch candidate suspended
+                // Launch candidate suspended
                 string candidateExe = Path.Combine(layout.VersionDir(job.Target.Version), "印小帮_app.exe");
                 // From here the pointer already names the target, so every failure must go through
                 // recovery rather than simply returning.
@@ -203,13 +203,13 @@ namespace ImpositionActivation
                         return 4;
                     }
 
-                    // 13. Transition to candidate_started
+                    // Transition to candidate_started
                     journal.TransitionToCandidateStarted(candidateId);
 
-                    // 14. Resume candidate
+                    // Resume candidate
                     supervisor.Resume();
 
-                    // 15. Wait for health verification
+                    // Wait for health verification
                     bool healthOk = WaitForCommitMarker(
                         layout, job.Token,
                         job.Target.Version, job.Target.TreeSha256,
@@ -226,35 +226,35 @@ namespace ImpositionActivation
                         return 6;
                     }
 
-                    // 16. Transition to health_verified
+                    // Transition to health_verified
                     journal.TransitionToHealthVerified();
 
-                    // 17. Write previous pointer
+                    // Write previous pointer
                     WritePreviousPointer(layout,
                         job.Source.Version, job.Source.TreeSha256);
 
-                    // 18. Transition to previous_recorded
+                    // Transition to previous_recorded
                     journal.TransitionToPreviousRecorded();
 
-                    // 19. Transition to commit_releasing
+                    // Transition to commit_releasing
                     journal.TransitionToCommitReleasing();
 
-                    // 20. Release kill-on-close
+                    // Release kill-on-close
                     supervisor.ReleaseKillOnClose();
 
-                    // 21. Transition to candidate_released
+                    // Transition to candidate_released
                     journal.TransitionToCandidateReleased();
 
-                    // 22. Write terminal status
+                    // Write terminal status
                     var status = BuildUpdatedStatus(layout, job);
                     // The terminal status is written before the journal is deleted, so a crash in
                     // between still leaves the pending journal for recovery.
                     ActivationStatus.WriteTerminal(layout, status);
 
-                    // 23. Delete pending
+                    // Delete pending
                     journal.DeletePending();
 
-                    // 25. Cleanup job dir
+                    // Cleanup job dir
                     CleanupJobFiles(layout, job.Token);
                 }
                 finally
